@@ -29,7 +29,7 @@ namespace Minovel
             return d.Substring(0, d.LastIndexOf('/'));
         }
 
-        private static void CheckUrl(string url)
+        internal static void CheckUrl(string url)
         {
             // Only https is accepted, or plain http to the loopback address.
             if (!url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) &&
@@ -123,10 +123,10 @@ namespace Minovel
         // Chemin local sur: empeche un chemin de la liste de sortir du dossier d'installation.
         private static string Local(string dir, string rel)
         {
-            // The trailing backslash stops a sibling such as "App2" from passing the prefix test
+            // The trailing separator stops a sibling such as "App2" from passing the prefix test
             // for "App".
-            string root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
-            string full = Path.GetFullPath(Path.Combine(root, rel.Replace('/', '\\')));
+            string root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string full = Path.GetFullPath(Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar)));
             if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("Chemin refusé dans la liste : " + rel);
             return full;
