@@ -60,13 +60,14 @@ namespace Minovel
                     string h = Sha(data, off, len);
                     byte[] piece = new byte[len];
                     Buffer.BlockCopy(data, off, piece, 0, len);
-                    var z = new MemoryStream();
-                    using (var ds = new DeflateStream(z, CompressionMode.Compress))
+                    var ms = new MemoryStream();
+                    using (var ds = new DeflateStream(ms, CompressionMode.Compress))
                         ds.Write(piece, 0, len);
-                    bool packed = z.ToArray().Length < len;
+                    byte[] z = ms.ToArray();
+                    bool packed = z.Length < len;
                     string dir = Path.Combine(depot, "chunks", h.Substring(0, 2));
                     Directory.CreateDirectory(dir);
-                    File.WriteAllBytes(Path.Combine(dir, h + (packed ? ".z" : "")), packed ? z.ToArray() : piece);
+                    File.WriteAllBytes(Path.Combine(dir, h + (packed ? ".z" : "")), packed ? z : piece);
                     json.AppendFormat("{0}[\"{1}\",{2},{3}]", off == 0 ? "" : ",", h, len, packed ? 1 : 0);
                 }
                 json.Append("]}");
