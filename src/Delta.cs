@@ -40,7 +40,7 @@ namespace Minovel
         private static byte[] Get(string url, int timeoutMs)
         {
             CheckUrl(url);
-            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;
+            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             var req = (HttpWebRequest)WebRequest.Create(url);
             req.UserAgent = "MinovelPilote-Setup/1.4";
             req.Timeout = timeoutMs;
