@@ -46,8 +46,8 @@ namespace Minovel
             req.Timeout = timeoutMs;
             req.ReadWriteTimeout = timeoutMs;
             // Les morceaux sont deja compresses (deflate par morceau): pas de double compression.
-            req.AutomaticDecompression = System.Net.DecompressionMethods.None;
-            using (var resp = (HttpWebResponse)req.GetResponse())
+            req.AutomaticDecompression = DecompressionMethods.None;
+            using (var resp = req.GetResponse())
             using (var s = resp.GetResponseStream())
             using (var ms = new MemoryStream())
             {
@@ -85,7 +85,7 @@ namespace Minovel
 
         private static string Sha(byte[] b, int off, int len)
         {
-            using (var sha = SHA256.Create()) { var h = sha.ComputeHash(b, off, len); return Hex(h); }
+            using (var sha = SHA256.Create()) return Hex(sha.ComputeHash(b, off, len));
         }
 
         private static List<Entry> Parse(byte[] json)
