@@ -1,8 +1,3 @@
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Web.Script.Serialization;
-
 namespace Minovel
 {
     internal static class SetupPayload
