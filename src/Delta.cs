@@ -76,7 +76,7 @@ namespace Minovel
         }
         private class Source { public string File; public long Offset; } // morceau connu sur disque
 
-        private static string Hex(byte[] h)
+        internal static string Hex(byte[] h)
         {
             // The output is lowercase hex without dashes, the form used by the lists and
             // constants.

@@ -80,8 +80,7 @@ namespace Minovel
                     }
                 }
                 sha.TransformFinalBlock(buf, 0, 0);
-                string hash = BitConverter.ToString(sha.Hash).Replace("-", "").ToLowerInvariant();
-                if (done != SetupPayload.DataSize || hash != SetupPayload.DataSha256)
+                if (done != SetupPayload.DataSize || Delta.Hex(sha.Hash) != SetupPayload.DataSha256)
                 {
                     File.Delete(part);
                     throw new IOException("paquet complet altéré : " + SetupPayload.DataName);
