@@ -66,7 +66,7 @@ namespace Minovel
         // ------------------------------------------------------------------
         // Listes de versions
 
-        private class Chunk { public string Hash; public int Len; public bool Z; }
+        private class Chunk { public string Hash; public int Len; public bool Compressed; }
         private class Entry
         {
             public string Path;
@@ -112,7 +112,7 @@ namespace Minovel
                     {
                         Hash = (string)c[0],
                         Len = Convert.ToInt32(c[1]),
-                        Z = Convert.ToInt32(c[2]) != 0
+                        Compressed = Convert.ToInt32(c[2]) != 0
                     });
                 }
                 list.Add(e);
@@ -135,7 +135,7 @@ namespace Minovel
         private static string ChunkUrl(Chunk c)
         {
             // Pieces are grouped by the first two hash characters, for example chunks/ab/ab12….z.
-            return BaseUrl() + "/chunks/" + c.Hash.Substring(0, 2) + "/" + c.Hash + (c.Z ? ".z" : "");
+            return BaseUrl() + "/chunks/" + c.Hash.Substring(0, 2) + "/" + c.Hash + (c.Compressed ? ".z" : "");
         }
 
         private static byte[] Fetch(Chunk c)
@@ -150,7 +150,7 @@ namespace Minovel
                     // the check.
                     Interlocked.Add(ref DownloadedBytes, raw.Length);
                     byte[] data = raw;
-                    if (c.Z)
+                    if (c.Compressed)
                         using (var ds = new DeflateStream(new MemoryStream(raw), CompressionMode.Decompress))
                         using (var ms = new MemoryStream(c.Len))
                         { ds.CopyTo(ms); data = ms.ToArray(); }
