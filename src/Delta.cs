@@ -287,8 +287,8 @@ namespace Minovel
                         // hash match.
                         if (File.Exists(cf) && new FileInfo(cf).Length == c.Len)
                         {
-                            byte[] cb0 = File.ReadAllBytes(cf);
-                            inCache = Sha(cb0, 0, cb0.Length) == c.Hash;
+                            byte[] cb = File.ReadAllBytes(cf);
+                            inCache = Sha(cb, 0, cb.Length) == c.Hash;
                         }
                         if (!inCache)
                         {
